@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using NDesk.Options;
+using Mono.Options;
 using OpenSource.UPnP;
 using System.Collections;
 
@@ -47,7 +47,7 @@ namespace BedMonitoring
 		    catch (OptionException e) {
 		      Console.Write (prog_name + ": ");
 		      Console.WriteLine (e.Message);
-		      Console.WriteLine ("Try `greet --help' for more information.");
+		      Console.WriteLine ("Try `" + prog_name + " --help' for more information.");
 		      return;
 		    }
 
