@@ -176,7 +176,7 @@ namespace BedMonitoring
 		private List<Pair<string, string>> _Pairs;
 
 		public StringPairCollection() {
-			_Pairs = new List<Pair<string, string>>(); ;
+			_Pairs = new List<Pair<string, string>>();
 		}
 
 		public void Add(string x, string y) {
