@@ -32,7 +32,7 @@ namespace BedMonitoring
 					Options options = new Options();
 
 
-		    // "p=" makes the value mandatory and the int lambda has NDesk.Options convert it, so a
+		    // "p=" makes the value mandatory and the int lambda has Mono.Options convert it, so a
 		    // missing or non-numeric port raises OptionException below.
 		    var p = new OptionSet () {
 		      { "p=|port=", "port of the UPnP device",
